@@ -173,6 +173,23 @@ namespace DrameRo.FileShredder.Tests
         }
 
         [Fact]
+        public async Task RemovedPath_IsLeftAlone()
+        {
+            var kept = WriteFile("kept.txt", 10);
+            var shredded = WriteFile("shredded.txt", 10);
+            _engine.Enqueue(kept, isDirectory: false);
+            _engine.Enqueue(shredded, isDirectory: false);
+            // The view model compares paths case-insensitively.
+            _engine.Remove(Path.Combine(_dir, "KEPT.txt"));
+
+            await RunAsync(Algorithm("zero"));
+
+            Assert.Equal("xxxxxxxxxx", File.ReadAllText(kept));
+            Assert.DoesNotContain(_updates, u => u.Path == kept);
+            Assert.False(File.Exists(shredded));
+        }
+
+        [Fact]
         public void Registry_ListsTheSixAlgorithmsInOrder()
         {
             Assert.Equal(

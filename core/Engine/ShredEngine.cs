@@ -48,6 +48,18 @@ namespace DrameRo.FileShredder.Core.Engine
         }
 
         /// <summary>
+        /// Drops one queued entry of the path, compared case-insensitively as the view model does.
+        /// </summary>
+        public void Remove(string path)
+        {
+            lock (_queue)
+            {
+                var index = _queue.FindIndex(i => string.Equals(i.Path, path, StringComparison.OrdinalIgnoreCase));
+                if (index >= 0) _queue.RemoveAt(index);
+            }
+        }
+
+        /// <summary>
         /// Shreds everything queued so far, at most MaxDegreeOfParallelism files at once, and
         /// returns when all are done; the queue is empty afterwards.
         /// </summary>

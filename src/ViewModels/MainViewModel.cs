@@ -228,6 +228,7 @@ namespace DrameRo.FileShredder.UI.ViewModels
             if (item != null && !IsRunning)
             {
                 Items.Remove(item);
+                _engine.Remove(item.Path);
                 RaiseCanExecuteChanged();
             }
         }

@@ -195,10 +195,11 @@ namespace DrameRo.FileShredder.UI.ViewModels
 
         public void AddDroppedPaths(string[] paths)
         {
-            // Paths that are neither an existing directory nor a file are dropped silently. The
-            // same path dropped twice is enqueued and listed twice.
+            // Paths that are neither an existing directory nor a file are dropped silently, and a
+            // path already listed is not enqueued again.
             foreach (var p in paths)
             {
+                if (Items.Any(x => string.Equals(x.Path, p, StringComparison.OrdinalIgnoreCase))) continue;
                 try
                 {
                     // The row is added only after Enqueue succeeds. A throw for one path is

@@ -207,14 +207,12 @@ namespace DrameRo.FileShredder.UI.ViewModels
                     if (System.IO.Directory.Exists(p))
                     {
                         _engine.Enqueue(p, isDirectory: true);
-                        var vm = new ShredItemViewModel { Path = p, IsDirectory = true };
-                        Items.Add(vm);
+                        Items.Add(new ShredItemViewModel { Path = p, IsDirectory = true });
                     }
                     else if (System.IO.File.Exists(p))
                     {
                         _engine.Enqueue(p, isDirectory: false);
-                        var vm = new ShredItemViewModel { Path = p, IsDirectory = false };
-                        Items.Add(vm);
+                        Items.Add(new ShredItemViewModel { Path = p, IsDirectory = false });
                     }
                 }
                 catch { }
